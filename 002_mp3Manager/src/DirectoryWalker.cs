@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using CyvaRia;
+using BBCSharp;
 using TagLib;
 
 namespace mp3Manager
@@ -79,14 +79,14 @@ namespace mp3Manager
         /// </summary>
         private void EnumFiles(string dir)
         {
-            foreach (var d in Directory.EnumerateDirectories(dir))
+            foreach (var d in System.IO.Directory.EnumerateDirectories(dir))
             {
                 if (bckWorker.CancellationPending)
                     return;
                 EnumFiles(d);
             }
 
-            foreach (var f in Directory.EnumerateFiles(dir, filter))
+            foreach (var f in System.IO.Directory.EnumerateFiles(dir, filter))
             {
                 if (dbFiles.ContainsKey(f))
                     existingFiles.Add(f);

@@ -1,4 +1,4 @@
-using CyvaRia;
+using BBCSharp;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,4 @@
-using CyvaRia;
+using BBCSharp;
 using Gma.System.MouseKeyHook;
 using System;
 using System.Collections.Generic;
