@@ -404,8 +404,9 @@ namespace FilesystemTree
                 // the next tick.
                 WatchEventOccured = false;
                 // Rebuilding replaces the selected node's children and collapses every expanded
-                // branch below it.
-                BuildItem((TreeViewItem)tree.SelectedItem);
+                // branch below it. A selected file has no children to rebuild.
+                if (!IsSelectedPathVirtual)
+                    BuildItem((TreeViewItem)tree.SelectedItem);
                 OnFilesystemChanged();
                 isExecutingFilesystemChanged = false;
             }

@@ -96,6 +96,9 @@ namespace mp3Manager
             this.Artist = f.Artist;
             this.Title = f.Title;
             this.Album = f.Album;
+            this.Artist_no_diacritics = f.Artist_no_diacritics;
+            this.Title_no_diacritics = f.Title_no_diacritics;
+            this.Album_no_diacritics = f.Album_no_diacritics;
             this.Track = f.Track;
             this.Disc = f.Disc;
             this.Year = f.Year;
