@@ -149,7 +149,7 @@ namespace mp3Manager.Tests
         }
 
         [Fact]
-        public void DeletingAFileRemovesItsListAndTagLinks()
+        public void DeletingAFileOrAListRemovesItsLinks()
         {
             using (var db = new mp3ManagerEntities())
             {
@@ -167,6 +167,10 @@ namespace mp3Manager.Tests
                 Assert.Equal(new[] { "2.mp3" }, db.File_list_map.Select(x => x.File.Name).ToArray());
                 Assert.Equal(0, db.Database.SqlQuery<int>("select count(*) from File_tag_map").Single());
                 Assert.Empty(db.Tags.Single().Files);
+
+                db.Lists.Remove(db.Lists.Single());
+                db.SaveChanges();
+                Assert.Empty(db.File_list_map);
             }
         }
     }
