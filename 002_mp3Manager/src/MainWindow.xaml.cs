@@ -91,13 +91,19 @@ namespace mp3Manager
             var path = tree.SelectedPath;
             if (tree.IsSelectedPathVirtual)
             {
-                var id = App.Mp3Ent.FindFile(path)?.Id;
-                Show(() => App.Mp3Ent.Files.Where(x => x.Id == id));
+                Show(() =>
+                {
+                    var id = App.Mp3Ent.FindFile(path)?.Id;
+                    return App.Mp3Ent.Files.Where(x => x.Id == id);
+                });
             }
             else
             {
-                var ids = App.Mp3Ent.GetSubdirIds(path) ?? new List<long>();
-                Show(() => App.Mp3Ent.Files.Where(x => ids.Contains(x.Directory_id)).OrderBy(x => x.Directory_id).ThenBy(x => x.Name));
+                Show(() =>
+                {
+                    var ids = App.Mp3Ent.GetSubdirIds(path) ?? new List<long>();
+                    return App.Mp3Ent.Files.Where(x => ids.Contains(x.Directory_id)).OrderBy(x => x.Directory_id).ThenBy(x => x.Name);
+                });
             }
         }
 
@@ -257,7 +263,7 @@ namespace mp3Manager
             var f = SelectedFile();
             if (f != null)
             {
-                Play(new Player(f));
+                Play(new Player(App.Mp3Ent.Files.AsNoTracking().Single(x => x.Id == f.Id)));
             }
         }
 

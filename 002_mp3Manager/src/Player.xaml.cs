@@ -1058,6 +1058,7 @@ namespace mp3Manager
                 var crtFileRating = mp3Ent.Files.Single(x => x.Id == crt.Id).Rating;
                 if (crtFileRating != crt.Rating)
                 {
+                    ignoreRatingChange = true;
                     if (crtFileRating == 255)
                     {
                         rating.RatingValue = 0;
@@ -1069,6 +1070,7 @@ namespace mp3Manager
                         ToDelButton.IsChecked = false;
                     }
                     crt.Rating = (byte)crtFileRating;
+                    ignoreRatingChange = false;
                 }
                 PropChanged?.Invoke();
             }
