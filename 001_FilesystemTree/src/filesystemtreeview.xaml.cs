@@ -272,7 +272,7 @@ namespace FilesystemTree
                     
                 }
             }
-            catch (DirectoryNotFoundException ex)
+            catch (Exception ex) when (ex is DirectoryNotFoundException || ex is UnauthorizedAccessException)
             {
                 if (OnError != null)
                     OnError(ex);
@@ -312,6 +312,9 @@ namespace FilesystemTree
                 string[] h = path.Split(new[] {Path.DirectorySeparatorChar });
                 TreeViewItem item =
                     FindSubItem(tree.Items, string.Format("{0}{1}", h[0], Path.DirectorySeparatorChar));
+                // A drive that is not in the tree, removed or filtered out, cannot be selected.
+                if (item == null)
+                    return false;
                 
                 for (int i = 1; i < h.Length; i++)
                 {

@@ -40,7 +40,7 @@ namespace mp3Manager
         /// Fallback parse of a file name such as "03 - Artist - 05 - Title.mp3". Group 1 is the
         /// artist and group 2 is the title. Leading track numbers and dashes are skipped.
         /// </summary>
-        public const string FileMatchPattern = @"^\s*\d*\s*\-?\s*(\w.*\w)\s*\-\s*\d*\-?\s*(.+)\s*\.\w+\s*$";
+        public const string FileMatchPattern = @"^\s*\d*\s*\-?\s*(\w.*\w)(?<!\s\-\s*\d+)\s*\-\s*\d*\s*\-?\s*(.+)\s*\.\w+\s*$";
 
         private string syncErrors = "";
 

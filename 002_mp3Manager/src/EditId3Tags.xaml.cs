@@ -71,10 +71,11 @@ namespace mp3Manager
                 // the two stay in step after Save and SaveChanges.
                 f.Album = tagFile.Tag.Album = mp3Album.Text;
                 f.Artist = mp3Artist.Text;
+                // Album artists are cleared only when Performers is empty, because the artist box
+                // was then filled from them; keeping both would leave a stale value.
+                if (string.IsNullOrEmpty(tagFile.Tag.JoinedPerformers))
+                    tagFile.Tag.AlbumArtists = null;
                 tagFile.Tag.Performers = new[] { mp3Artist.Text };
-                // Album artists are cleared because the artist box was filled from them when
-                // Performers was empty; keeping both would leave a stale value.
-                tagFile.Tag.AlbumArtists = null;
                 f.Title = tagFile.Tag.Title = mp3Title.Text;
                 f.Comment = tagFile.Tag.Comment = mp3Comment.Text;
                 // Zero or empty means "leave unchanged": the old track and year stay in the file

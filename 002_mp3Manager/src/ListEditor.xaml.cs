@@ -169,6 +169,7 @@ namespace mp3Manager
             var f = db.Files.SingleOrDefault(x => x.Id == fid);
             if (f == null)
             {
+              wait.Stop();
               return;
             }
 
@@ -344,7 +345,7 @@ namespace mp3Manager
         // Files already in the list are skipped, so no file is mapped twice.
         if (CrtList.File_list_map.All(x => x.File_id != f.Id))
         {
-          CrtList.File_list_map.Add(new File_list_map {File_id = f.Id, List_id = CrtList.Id});
+          CrtList.File_list_map.Add(new File_list_map {File_id = f.Id, List_id = CrtList.Id, Position = CrtList.File_list_map.Count});
           added++;
         }
         if (wait != null)
@@ -382,7 +383,7 @@ namespace mp3Manager
       {
         if (CrtList.File_list_map.All(x => x.File_id != f.Id))
         {
-          CrtList.File_list_map.Add(new File_list_map {File_id = f.Id, List_id = CrtList.Id});
+          CrtList.File_list_map.Add(new File_list_map {File_id = f.Id, List_id = CrtList.Id, Position = CrtList.File_list_map.Count});
           added++;
         }
         if (wait != null)
@@ -520,6 +521,11 @@ namespace mp3Manager
 
     private void rename_Click(object sender, RoutedEventArgs e)
     {
+      if (CrtList == null)
+      {
+        Alerts.Error("No list selected");
+        return;
+      }
       if (string.IsNullOrEmpty(newName.Text))
       {
         Alerts.Error("List name can not be empty");
@@ -635,7 +641,8 @@ namespace mp3Manager
           return;
         try
         {
-          using (var sr = new io.StreamReader(ofd.FileName))
+          // Read in the encoding the playlists are written in; a byte order mark still wins.
+          using (var sr = new io.StreamReader(ofd.FileName, Properties.Settings.Default.GenerateUtf8Playlist ? Encoding.UTF8 : Encoding.GetEncoding(1252)))
           {
             while (!sr.EndOfStream)
             {
@@ -650,6 +657,8 @@ namespace mp3Manager
               // Comment and extended-info lines are skipped. Paths that do not exist on disk are
               // dropped silently.
               if(s.StartsWith("#")) continue; //extended playlist line
+              // A relative path or a bare file name is taken from the playlist's folder.
+              s = io.Path.Combine(io.Path.GetDirectoryName(ofd.FileName), s);
               
               if (!io.File.Exists(s))
               {
@@ -690,7 +699,7 @@ namespace mp3Manager
       {
         // Used only for tags missing artist or title. For "01 - Artist - Title.mp3", group 1 is
         // "Artist" and group 2 is "Title". A leading track number and dash are optional.
-        var reg1 = new Regex(@"^\s*\d*\s*\-?\s*(\w.*\w)\s*\-\s*\d*\-?\s*(.+)\s*\.\w+\s*$",
+        var reg1 = new Regex(@"^\s*\d*\s*\-?\s*(\w.*\w)(?<!\s\-\s*\d+)\s*\-\s*\d*\s*\-?\s*(.+)\s*\.\w+\s*$",
           RegexOptions.Compiled | RegexOptions.IgnoreCase);
         // New mappings continue after the existing ones. With 10 mappings already in the list, the
         // first imported file gets Position 11.
@@ -814,8 +823,8 @@ namespace mp3Manager
     /// </summary>
     private struct LenAndSize
     {
-      public int Len { get; set; }
-      public long Size { get; set; }
+      public int? Len { get; set; }
+      public long? Size { get; set; }
 
     }
 
@@ -829,9 +838,10 @@ namespace mp3Manager
         .SqlQuery<LenAndSize>("select sum(f.Filesize) as Size, sum(Length) as Len from Files f, File_list_map m WHERE f.Id=m.File_id and m.List_id=@p0", CrtList.Id)
         .SingleOrDefault();
       // Len is a total in seconds. For example, 90061 gives 1 day 01 hours 01 min 01 sec.
-      var ts = new TimeSpan(0, 0, lands.Len);
+      // The sums are null for an empty list.
+      var ts = new TimeSpan(0, 0, lands.Len ?? 0);
       // One MB here is 1048576 bytes, so a total Size of 52428800 shows as 50.0 MB.
-      Alerts.Info($"{CrtList.Count} files in list: {lands.Size / 1048576.0:.0} MB, {ts.Days} days {ts.Hours:00} hours {ts.Minutes:00} min {ts.Seconds:00} sec");
+      Alerts.Info($"{CrtList.Count} files in list: {(lands.Size ?? 0) / 1048576.0:.0} MB, {ts.Days} days {ts.Hours:00} hours {ts.Minutes:00} min {ts.Seconds:00} sec");
     }
   }
 }

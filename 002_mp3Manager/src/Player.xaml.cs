@@ -419,8 +419,6 @@ namespace mp3Manager
         {
             InitializeComponent();
 
-            ++instanceCounter;
-            privateInstanceNr = instanceCounter;
             // The sequence is copied here, so the caller's query runs only once and later
             // reordering works on this collection.
             playlist = new ObservableCollection<File>(pl);
@@ -467,6 +465,8 @@ namespace mp3Manager
                 }
             };
             rating.OnRatingChanged += rating_OnRatingChanged;
+            ++instanceCounter;
+            privateInstanceNr = instanceCounter;
             globalHook = Hook.GlobalEvents();
             globalHook.KeyUp += OnKeyUp;
         }
@@ -763,9 +763,10 @@ namespace mp3Manager
             Properties.Settings.Default.PlayerX = (int)Left;
             Properties.Settings.Default.PlayerY = (int)Top;
             Properties.Settings.Default.Save();
-            // This decrement lets an older player, with a lower privateInstanceNr, take over the
-            // shortcuts once the newest one closes. It does so only if the instances close in
-            // reverse order.
+            // The players opened after this one move down a number, so the numbers stay 1 to
+            // instanceCounter, and the decrement lets the newest player left take over the shortcuts.
+            foreach (var p in Application.Current.Windows.OfType<Player>().Where(x => x.privateInstanceNr > privateInstanceNr))
+                --p.privateInstanceNr;
             --instanceCounter;
             mp3Ent.Dispose();
         }
@@ -889,6 +890,7 @@ namespace mp3Manager
         private void Previous()
         {
             media.Stop();
+            isPlaying = false;
             if (PlaylistPos == 0)
             {
                 if (Alerts.Ask("This is the first entry in the playlist, jump to the last?"))
@@ -997,6 +999,7 @@ namespace mp3Manager
             if (jumped)
             {
                 media.Stop();
+                isPlaying = false;
                 var fn = FindFirstValidPlaylistEntry();
                 if (string.IsNullOrEmpty(fn))
                 {
@@ -1023,12 +1026,13 @@ namespace mp3Manager
             {
                 // The reorder runs off the UI thread, so every control access goes through
                 // Dispatcher. The PL button stays disabled meanwhile to stop a second reorder from
-                // overlapping. It uses the list id saved in settings, which the list constructor
-                // set to this playlist.
+                // overlapping. The task opens its own context, because the player's context is
+                // used on the UI thread meanwhile.
                 Task.Factory.StartNew(() =>
                 {
                     Dispatcher.Invoke(() => pl_button.IsEnabled = false);
-                    mp3Ent.ReorderList(Properties.Settings.Default.LastPlayedListId, playlist);
+                    using (var db = new mp3ManagerEntities())
+                        db.ReorderList(crtPlaylist.Id, playlist);
                     Dispatcher.Invoke(() => pl_button.ToolTip = $"Playlist ({PlaylistPos + 1} / {playlist.Count})");
                     Dispatcher.Invoke(() => pl_button.IsEnabled = true);
                 });
@@ -1092,7 +1096,7 @@ namespace mp3Manager
                 throw new InvalidOperationException("Can not find the playing file in database");
             }
             // Unmarking sets the rating to 0, not to the rating the file had before.
-            crtFileRating.Rating = ToDelButton.IsChecked == true ? (byte)255 : (byte)0;
+            crt.Rating = crtFileRating.Rating = ToDelButton.IsChecked == true ? (byte)255 : (byte)0;
             mp3Ent.SaveChanges();
             PropChanged?.Invoke();
         }

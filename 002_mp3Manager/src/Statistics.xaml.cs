@@ -17,6 +17,7 @@ namespace mp3Manager
 
         private string genStats;
         private int minRating = 1;
+        private bool isLoading;
         private readonly List<ArtistCnt> ds = new List<ArtistCnt>();
 
         public Statistics()
@@ -59,7 +60,25 @@ namespace mp3Manager
 
         private async void LoadTopAsync(int r)
         {
-            var result = await System.Threading.Tasks.Task<Tuple<int, int>>.Factory.StartNew(() => LoadTop(r));
+            // One load runs at a time, because LoadTop fills ds and uses the shared context. A
+            // rating chosen meanwhile is loaded when the running load ends.
+            if (isLoading)
+                return;
+            isLoading = true;
+            Tuple<int, int> result;
+            try
+            {
+                result = await System.Threading.Tasks.Task<Tuple<int, int>>.Factory.StartNew(() => LoadTop(r));
+            }
+            finally
+            {
+                isLoading = false;
+            }
+            if (r != minRating)
+            {
+                LoadTopAsync(minRating);
+                return;
+            }
 
             // ds is the same list each time, so the grid is unbound and bound again to show the
             // new rows.

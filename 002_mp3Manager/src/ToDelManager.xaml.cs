@@ -118,20 +118,26 @@ namespace mp3Manager
       // Snapshot the checked items first, because removing from fileList while enumerating the
       // lazy Where query would throw.
       NameSel[] sel = fileList.Where(x => x.IsSelected).ToArray();
-      foreach (NameSel ns in sel)
+      try
       {
-        // The disk file is deleted before the database row is removed; Single throws if no row has
-        // this Id.
-        System.IO.File.Delete(ns.Path);
-        App.Mp3Ent.Files.Remove(App.Mp3Ent.Files.Single(x => x.Id == ns.Id));
-        fileList.Remove(ns);
+        foreach (NameSel ns in sel)
+        {
+          // The disk file is deleted before the database row is removed; Single throws if no row
+          // has this Id.
+          System.IO.File.Delete(ns.Path);
+          App.Mp3Ent.Files.Remove(App.Mp3Ent.Files.Single(x => x.Id == ns.Id));
+          fileList.Remove(ns);
+        }
       }
-
-      // A single save for the whole batch, after every row has been removed.
-      App.Mp3Ent.SaveChanges();
-      OnPropertyChanged("FileList");
-      OnPropertyChanged("Counter");
-      Changes = true;
+      finally
+      {
+        // A single save for the batch, also when a file could not be deleted, so the rows of the
+        // files already gone from disk are removed too.
+        App.Mp3Ent.SaveChanges();
+        OnPropertyChanged("FileList");
+        OnPropertyChanged("Counter");
+        Changes = true;
+      }
       Alerts.Info(string.Format("{0} files deleted", n));
     }
 

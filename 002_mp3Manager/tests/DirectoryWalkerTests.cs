@@ -100,6 +100,7 @@ namespace mp3Manager.Tests
         public void AnUntaggedFileTakesArtistAndTitleFromItsName()
         {
             var path = WriteMp3("03 - Some Artist - Some Title.mp3");
+            var numbered = WriteMp3("03 - Other Artist - 05 - Other Title.mp3");
             var unnamed = WriteMp3("track.mp3");
 
             Synchronize();
@@ -108,6 +109,8 @@ namespace mp3Manager.Tests
             Assert.Equal("Some Artist", f.Artist);
             Assert.Equal("Some Title", f.Title);
             Assert.Equal("some artist", f.Artist_no_diacritics);
+            Assert.Equal("Other Artist", Row(numbered).Artist);
+            Assert.Equal("Other Title", Row(numbered).Title);
             Assert.Equal("_?_", Row(unnamed).Artist);
             Assert.Equal("_?_", Row(unnamed).Title);
         }
