@@ -250,9 +250,7 @@ namespace mp3Manager
       var plistfiles = SetOrder(CrtList.Id);
       try
       {
-        // Non-UTF-8 playlists are written with Windows code page 1252.
-        var enc = Properties.Settings.Default.GenerateUtf8Playlist ? Encoding.UTF8 : Encoding.GetEncoding(1252);
-        using (var sw = new io.StreamWriter(savedfile, false, enc))
+        using (var sw = new io.StreamWriter(savedfile, false, PlaylistEncoding))
         {
           foreach (var item in plistfiles)
           {
@@ -266,6 +264,11 @@ namespace mp3Manager
         Alerts.Error(ex);
       }
     }
+
+    /// <summary>
+    /// Playlists are written, and read back, in UTF-8 or else in Windows code page 1252.
+    /// </summary>
+    private static Encoding PlaylistEncoding => Properties.Settings.Default.GenerateUtf8Playlist ? Encoding.UTF8 : Encoding.GetEncoding(1252);
 
     /// <summary>
     /// Picks the order from the checked radio button. Last listened is the fallback when no other
@@ -642,7 +645,7 @@ namespace mp3Manager
         try
         {
           // Read in the encoding the playlists are written in; a byte order mark still wins.
-          using (var sr = new io.StreamReader(ofd.FileName, Properties.Settings.Default.GenerateUtf8Playlist ? Encoding.UTF8 : Encoding.GetEncoding(1252)))
+          using (var sr = new io.StreamReader(ofd.FileName, PlaylistEncoding))
           {
             while (!sr.EndOfStream)
             {
@@ -699,8 +702,7 @@ namespace mp3Manager
       {
         // Used only for tags missing artist or title. For "01 - Artist - Title.mp3", group 1 is
         // "Artist" and group 2 is "Title". A leading track number and dash are optional.
-        var reg1 = new Regex(@"^\s*\d*\s*\-?\s*(\w.*\w)(?<!\s\-\s*\d+)\s*\-\s*\d*\s*\-?\s*(.+)\s*\.\w+\s*$",
-          RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        var reg1 = new Regex(DirectoryWalker.FileMatchPattern, RegexOptions.Compiled | RegexOptions.IgnoreCase);
         // New mappings continue after the existing ones. With 10 mappings already in the list, the
         // first imported file gets Position 11.
         var listpos = CrtList.File_list_map.Count;
