@@ -105,10 +105,7 @@ namespace mp3Manager
                         {
                             new Forms::KeyEventArgs(Forms::Keys.MediaNextTrack),
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.RButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Right |
                                     Forms::Keys.Control |
                                     Forms::Keys.Alt)
                         },
@@ -116,10 +113,7 @@ namespace mp3Manager
                         {
                             new Forms::KeyEventArgs(Forms::Keys.MediaNextTrack),
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.RButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Right |
                                     Forms::Keys.Shift |
                                     Forms::Keys.Control)
                         },
@@ -132,9 +126,7 @@ namespace mp3Manager
                         {
                             new Forms::KeyEventArgs(Forms::Keys.MediaPreviousTrack),
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Left |
                                     Forms::Keys.Control |
                                     Forms::Keys.Alt)
                         },
@@ -142,9 +134,7 @@ namespace mp3Manager
                         {
                             new Forms::KeyEventArgs(Forms::Keys.MediaPreviousTrack),
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Left |
                                     Forms::Keys.Shift |
                                     Forms::Keys.Control)
                         }
@@ -156,18 +146,14 @@ namespace mp3Manager
                     new List<Forms::KeyEventArgs>
                     {
                         new Forms::KeyEventArgs(
-                            Forms::Keys.RButton |
-                            Forms::Keys.MButton |
-                            Forms::Keys.Space |
+                            Forms::Keys.Up |
                             Forms::Keys.Control |
                             Forms::Keys.Alt)
                     },
                     new List<Forms::KeyEventArgs>
                     {
                         new Forms::KeyEventArgs(
-                            Forms::Keys.RButton |
-                            Forms::Keys.MButton |
-                            Forms::Keys.Space |
+                            Forms::Keys.Up |
                             Forms::Keys.Shift |
                             Forms::Keys.Control)
                     },
@@ -179,16 +165,14 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.Back |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Down |
                                     Forms::Keys.Control |
                                     Forms::Keys.Alt)
                         },
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.Back |
-                                    Forms::Keys.Space |
+                                    Forms::Keys.Down |
                                     Forms::Keys.Shift |
                                     Forms::Keys.Control)
                         },
@@ -200,26 +184,14 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.RButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Back |
-                                    Forms::Keys.ShiftKey |
-                                    Forms::Keys.Space |
-                                    Forms::Keys.F17 |
+                                    Forms::Keys.OemQuestion |
                                     Forms::Keys.Control |
                                     Forms::Keys.Alt)
                         },
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                    Forms::Keys.LButton |
-                                    Forms::Keys.RButton |
-                                    Forms::Keys.MButton |
-                                    Forms::Keys.Back |
-                                    Forms::Keys.ShiftKey |
-                                    Forms::Keys.Space |
-                                    Forms::Keys.F17 |
+                                    Forms::Keys.OemQuestion |
                                     Forms::Keys.Shift |
                                     Forms::Keys.Control)
                         }
@@ -231,8 +203,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D0 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -243,8 +214,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D0 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -260,9 +230,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D1 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -273,9 +241,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D1 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -291,9 +257,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.RButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D2 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -304,9 +268,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.RButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D2 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -322,10 +284,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.RButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D3 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -336,10 +295,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.RButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D3 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -355,9 +311,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.MButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D4 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -368,9 +322,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.MButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D4 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -386,10 +338,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.MButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D5 |
                                 Forms::Keys.Control |
                                 Forms::Keys.Alt),
                             new Forms::KeyEventArgs(
@@ -400,10 +349,7 @@ namespace mp3Manager
                         new List<Forms::KeyEventArgs>
                         {
                             new Forms::KeyEventArgs(
-                                Forms::Keys.LButton |
-                                Forms::Keys.MButton |
-                                Forms::Keys.ShiftKey |
-                                Forms::Keys.Space |
+                                Forms::Keys.D5 |
                                 Forms::Keys.Shift |
                                 Forms::Keys.Control),
                             new Forms::KeyEventArgs(
@@ -1070,10 +1016,10 @@ namespace mp3Manager
                     }
                     else
                     {
-                        rating.RatingValue = (int)crtFileRating;
+                        rating.RatingValue = crtFileRating;
                         ToDelButton.IsChecked = false;
                     }
-                    crt.Rating = (byte)crtFileRating;
+                    crt.Rating = crtFileRating;
                     ignoreRatingChange = false;
                 }
                 PropChanged?.Invoke();
@@ -1090,13 +1036,13 @@ namespace mp3Manager
         private void toDel_Click(object sender, RoutedEventArgs e)
         {
             var crt = playlist[PlaylistPos];
-            var crtFileRating = mp3Ent.Files.SingleOrDefault(x => x.Id == crt.Id);
-            if (crtFileRating == null)
+            var crtFile = mp3Ent.Files.SingleOrDefault(x => x.Id == crt.Id);
+            if (crtFile == null)
             {
                 throw new InvalidOperationException("Can not find the playing file in database");
             }
             // Unmarking sets the rating to 0, not to the rating the file had before.
-            crt.Rating = crtFileRating.Rating = ToDelButton.IsChecked == true ? (byte)255 : (byte)0;
+            crt.Rating = crtFile.Rating = ToDelButton.IsChecked == true ? (byte)255 : (byte)0;
             mp3Ent.SaveChanges();
             PropChanged?.Invoke();
         }
