@@ -46,25 +46,25 @@ namespace FilesystemTree
                     return;
                 }
 
-                var isSolid = false;
+                var pathExists = false;
                 // A selected file is watched through its parent folder, with the file name as the
                 // filter, so only that file raises events.
                 if (File.Exists(selectedPath))
                 {
                     fileWatcher.Path = Path.GetDirectoryName(selectedPath);
                     fileWatcher.Filter = Path.GetFileName(selectedPath);
-                    isSolid = true;
+                    pathExists = true;
                 }
                 else if (Directory.Exists(selectedPath))
                 {
                     fileWatcher.Path = selectedPath;
                     fileWatcher.Filter = FileWatchFilter;
-                    isSolid = true;
+                    pathExists = true;
                 }
 
                 // A path that is neither an existing file nor an existing folder leaves the
                 // watcher off, and PropertyChanged is still raised.
-                fileWatcher.EnableRaisingEvents = isSolid;
+                fileWatcher.EnableRaisingEvents = pathExists;
                 OnPropertyChanged("SelectedPath");
             }
         }
@@ -259,7 +259,7 @@ namespace FilesystemTree
 
                     foreach (string fileName in Directory.GetFiles(item.Tag.ToString(), VirtualFolderFilter))
                     {
-                        var subFitem = new TreeViewItem
+                        var fileItem = new TreeViewItem
                         {
                             // Get the name of the file only instead of the full path
                             Header = Path.GetFileName(fileName),
@@ -267,7 +267,7 @@ namespace FilesystemTree
                             FontWeight = FontWeights.Normal
                         };
 
-                        item.Items.Add(subFitem);
+                        item.Items.Add(fileItem);
                     }
                     
                 }
@@ -420,17 +420,17 @@ namespace FilesystemTree
                     // The counter starts at 1 and is reset to 1 after it reaches 5. With the
                     // 1-second interval, drives are checked every 4 ticks without a pending
                     // change, about every 4 seconds.
-                    ++driveWatchTimer;
-                    if (driveWatchTimer%5 == 0)
+                    ++driveWatchCounter;
+                    if (driveWatchCounter%5 == 0)
                     {
                         HandleDriveLetterChanges();
-                        driveWatchTimer = 1;
+                        driveWatchCounter = 1;
                     }
                 }
             }
         }
 
-        int driveWatchTimer = 1;
+        int driveWatchCounter = 1;
         private bool WatchEventOccured
         {
             get { return watchEventOccured; }

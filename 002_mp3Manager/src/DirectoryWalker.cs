@@ -58,12 +58,12 @@ namespace mp3Manager
         private Dictionary<string, File> dbFiles;
 
 
-        public DirectoryWalker(BackgroundWorker bW, mp3ManagerEntities pme, DirectoryList dirs, string fileFilter = "*.mp3")
+        public DirectoryWalker(BackgroundWorker worker, mp3ManagerEntities entities, DirectoryList dirs, string fileFilter = "*.mp3")
         {
-            bckWorker = bW;
+            bckWorker = worker;
             if (dirs == null)
                 throw new ArgumentNullException("dirs");
-            mp3Ent = pme;
+            mp3Ent = entities;
             directories = dirs;
             filter = fileFilter;
             UseFastFileChangeDetection = true;

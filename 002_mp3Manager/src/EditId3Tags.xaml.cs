@@ -50,16 +50,16 @@ namespace mp3Manager
 
         private void apply_Click(object sender, RoutedEventArgs e)
         {
-            uint r = 0;
-            // An empty field is allowed and leaves r at 0; any other non-numeric text aborts
+            uint year = 0;
+            // An empty field is allowed and leaves year at 0; any other non-numeric text aborts
             // before anything is written.
-            if (!string.IsNullOrEmpty(mp3Year.Text) && !uint.TryParse(mp3Year.Text, out r))
+            if (!string.IsNullOrEmpty(mp3Year.Text) && !uint.TryParse(mp3Year.Text, out year))
             {
                 BBCSharp.Alerts.Error($"Invalid year {mp3Year.Text}");
                 return;
             }
-            uint t = 0;
-            if (!string.IsNullOrEmpty(mp3Track.Text) && !uint.TryParse(mp3Track.Text, out t))
+            uint track = 0;
+            if (!string.IsNullOrEmpty(mp3Track.Text) && !uint.TryParse(mp3Track.Text, out track))
             {
                 BBCSharp.Alerts.Error($"Invalid track number {mp3Track.Text}");
                 return;
@@ -81,16 +81,16 @@ namespace mp3Manager
                 // Zero or empty means "leave unchanged": the old track and year stay in the file
                 // and the database. The short cast wraps values above 32767, for example 40000
                 // becomes -25536.
-                if (t > 0)
+                if (track > 0)
                 {
-                    tagFile.Tag.Track = t;
-                    f.Track = (short)t;
+                    tagFile.Tag.Track = track;
+                    f.Track = (short)track;
                 }
 
-                if (r > 0)
+                if (year > 0)
                 {
-                    tagFile.Tag.Year = r;
-                    f.Year = (short)r;
+                    tagFile.Tag.Year = year;
+                    f.Year = (short)year;
                 }
 
                 // The tag file is saved before the database, so a failure in tagFile.Save leaves

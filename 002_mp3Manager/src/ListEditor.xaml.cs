@@ -53,12 +53,11 @@ namespace mp3Manager
 
     private void ActualizeList(bool setCrt = true)
     {
-      // CrtList is reset to null before reselecting, so the combo box sees a change even when the
-      // same list is chosen again.
-      list = null;
       // Special lists are never offered for editing.
       list = App.Mp3Ent.Lists.Where(x => !x.Is_special).OrderBy(x => x.Name).ToList();
       OnPropertyChanged("ListList");
+      // CrtList is reset to null before reselecting, so the combo box sees a change even when the
+      // same list is chosen again.
       CrtList = null;
       if (setCrt)
       {
@@ -185,10 +184,9 @@ namespace mp3Manager
             try
             {
               string source = f.FullPath;
-              var listTitle = f.Name;
               var filename = Properties.Settings.Default.PrefixFilenamesOnCopy
-                ? string.Format(format, ok+1, listTitle)
-                : listTitle;
+                ? string.Format(format, ok+1, f.Name)
+                : f.Name;
               var target = io.Path.Combine(Properties.Settings.Default.LastCopyDir, filename);
               // With overwrite off, an existing target is skipped and not counted. The next copied
               // file then takes the unused prefix number.
@@ -200,8 +198,7 @@ namespace mp3Manager
             }
             catch (Exception ex)
             {
-              var c = Alerts.Ask($"Error copying file {f.FullPath}: {ex.Message}{Environment.NewLine}Continue?");
-              if (!c)
+              if (!Alerts.Ask($"Error copying file {f.FullPath}: {ex.Message}{Environment.NewLine}Continue?"))
               {
                 break;
               }
@@ -502,8 +499,7 @@ namespace mp3Manager
       // source is disposed below only after every task has ended.
       if (taskList.Count > 0 && taskList.Any(x => x.Status == TaskStatus.Running))
       {
-        var ret = Alerts.Ask("There is at least one background task running, do you want to cancel it?");
-        if (ret)
+        if (Alerts.Ask("There is at least one background task running, do you want to cancel it?"))
         {
           cancellationTokenSource.Cancel();
           foreach (var task in taskList)
@@ -702,7 +698,7 @@ namespace mp3Manager
       {
         // Used only for tags missing artist or title. For "01 - Artist - Title.mp3", group 1 is
         // "Artist" and group 2 is "Title". A leading track number and dash are optional.
-        var reg1 = new Regex(DirectoryWalker.FileMatchPattern, RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        var fileNameRegex = new Regex(DirectoryWalker.FileMatchPattern, RegexOptions.Compiled | RegexOptions.IgnoreCase);
         // New mappings continue after the existing ones. With 10 mappings already in the list, the
         // first imported file gets Position 11.
         var listpos = CrtList.File_list_map.Count;
@@ -747,7 +743,7 @@ namespace mp3Manager
             if (string.IsNullOrEmpty(artist)||string.IsNullOrEmpty(title))
             {
               // Parsed values fill only the fields the tag left empty.
-              var m = reg1.Match(io.Path.GetFileName(item)??"");
+              var m = fileNameRegex.Match(io.Path.GetFileName(item)??"");
               if (m.Success)
               {
                 if(string.IsNullOrEmpty(artist))
@@ -836,14 +832,14 @@ namespace mp3Manager
       {
         return;
       }
-      var lands = App.Mp3Ent.Database
+      var lenAndSize = App.Mp3Ent.Database
         .SqlQuery<LenAndSize>("select sum(f.Filesize) as Size, sum(Length) as Len from Files f, File_list_map m WHERE f.Id=m.File_id and m.List_id=@p0", CrtList.Id)
         .SingleOrDefault();
       // Len is a total in seconds. For example, 90061 gives 1 day 01 hours 01 min 01 sec.
       // The sums are null for an empty list.
-      var ts = new TimeSpan(0, 0, lands.Len ?? 0);
+      var ts = new TimeSpan(0, 0, lenAndSize.Len ?? 0);
       // One MB here is 1048576 bytes, so a total Size of 52428800 shows as 50.0 MB.
-      Alerts.Info($"{CrtList.Count} files in list: {(lands.Size ?? 0) / 1048576.0:.0} MB, {ts.Days} days {ts.Hours:00} hours {ts.Minutes:00} min {ts.Seconds:00} sec");
+      Alerts.Info($"{CrtList.Count} files in list: {(lenAndSize.Size ?? 0) / 1048576.0:.0} MB, {ts.Days} days {ts.Hours:00} hours {ts.Minutes:00} min {ts.Seconds:00} sec");
     }
   }
 }

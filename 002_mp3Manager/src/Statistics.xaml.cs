@@ -41,17 +41,17 @@ namespace mp3Manager
                 new TimeSpan(0, 0, App.Mp3Ent.Files.Sum(x => (int?)x.Length) ?? 0);
 
             var sb = new StringBuilder();
-            // Property names in RCC must match the column aliases. A rating with no files has no
-            // entry and prints 0.
-            var rcc = App.Mp3Ent.Database.SqlQuery<RCC>("select rating, count(*) as cnt from files group by rating")
+            // Property names in RatingCount must match the column aliases. A rating with no files
+            // has no entry and prints 0.
+            var ratingCounts = App.Mp3Ent.Database.SqlQuery<RatingCount>("select rating, count(*) as cnt from files group by rating")
                 .ToDictionary(g => g.rating, g => g.cnt);
-            sb.AppendFormat("unrated: {0}{1}", (rcc.ContainsKey(0) ? rcc[0] : 0), Environment.NewLine);
-            sb.AppendFormat("R1: {0}, ", (rcc.ContainsKey(1) ? rcc[1] : 0));
-            sb.AppendFormat("R2: {0}, ", (rcc.ContainsKey(2) ? rcc[2] : 0));
-            sb.AppendFormat("R3: {0}, ", (rcc.ContainsKey(3) ? rcc[3] : 0));
-            sb.AppendFormat("R4: {0}, ", (rcc.ContainsKey(4) ? rcc[4] : 0));
-            sb.AppendFormat("R5: {0}{1}", (rcc.ContainsKey(5) ? rcc[5] : 0), Environment.NewLine);
-            sb.AppendFormat("ToDel: {0}{1}", (rcc.ContainsKey(255) ? rcc[255] : 0), Environment.NewLine);
+            sb.AppendFormat("unrated: {0}{1}", (ratingCounts.ContainsKey(0) ? ratingCounts[0] : 0), Environment.NewLine);
+            sb.AppendFormat("R1: {0}, ", (ratingCounts.ContainsKey(1) ? ratingCounts[1] : 0));
+            sb.AppendFormat("R2: {0}, ", (ratingCounts.ContainsKey(2) ? ratingCounts[2] : 0));
+            sb.AppendFormat("R3: {0}, ", (ratingCounts.ContainsKey(3) ? ratingCounts[3] : 0));
+            sb.AppendFormat("R4: {0}, ", (ratingCounts.ContainsKey(4) ? ratingCounts[4] : 0));
+            sb.AppendFormat("R5: {0}{1}", (ratingCounts.ContainsKey(5) ? ratingCounts[5] : 0), Environment.NewLine);
+            sb.AppendFormat("ToDel: {0}{1}", (ratingCounts.ContainsKey(255) ? ratingCounts[255] : 0), Environment.NewLine);
 
 
             genStats = $"Your music collection has:{Environment.NewLine}{App.Mp3Ent.Directories.Count()} directories{Environment.NewLine}{App.Mp3Ent.Files.Count()} mp3 files{Environment.NewLine}from {App.Mp3Ent.Files.Select(x => x.Artist).Distinct().Count()} artists{Environment.NewLine}total length: {length.Days} days {length.Hours:00} hours {length.Minutes:00} min {length.Seconds:00} sec{Environment.NewLine}{sb}never listened in mp3Manager: {App.Mp3Ent.Files.Count(x => x.Last_listened == null)}";
@@ -97,10 +97,10 @@ namespace mp3Manager
 
             // Rating 255 (ToDel) is left out. Artists are grouped by their diacritic-free name,
             // and the shown name comes from the first matching file.
-            var top = App.Mp3Ent.Files.Where(x => x.Rating >= r && x.Rating < 255).GroupBy(x => x.Artist_no_diacritics).Select(g => new { and = g.Key, count = g.Count() }).OrderByDescending(x => x.count).Take(limit);
+            var top = App.Mp3Ent.Files.Where(x => x.Rating >= r && x.Rating < 255).GroupBy(x => x.Artist_no_diacritics).Select(g => new { artistNd = g.Key, count = g.Count() }).OrderByDescending(x => x.count).Take(limit);
             foreach (var t in top)
             {
-                ds.Add(new ArtistCnt { Artist = App.Mp3Ent.Files.First(x => x.Artist_no_diacritics == t.and).Artist, ArtistND = t.and, Count = t.count });
+                ds.Add(new ArtistCnt { Artist = App.Mp3Ent.Files.First(x => x.Artist_no_diacritics == t.artistNd).Artist, ArtistND = t.artistNd, Count = t.count });
                 resArt++;
                 resSongs += t.count;
             }
@@ -138,7 +138,7 @@ namespace mp3Manager
         }
 
 
-        private class RCC
+        private class RatingCount
         {
             public byte rating { get; set; }
             public int cnt { get; set; }

@@ -273,7 +273,7 @@ namespace mp3Manager
                     break;
                 }
                 newName = $"Playlist-{num}";
-            };
+            }
 
             Database.ExecuteSqlCommand(
                 @"insert into lists (name, created_date, changed_date)
@@ -294,14 +294,14 @@ namespace mp3Manager
         /// </summary>
         public bool RemoveUnusedDirectories()
         {
-            const string sql_foo = @"delete from Directories where id in (
+            const string deleteUnusedLeafDirectories = @"delete from Directories where id in (
                          select s.Id from Directories s left outer join Directories p on s.Id=p.Parent_id
                          where p.Id is null and s.Id not in (select distinct Directory_id from Files))";
 
             bool modified = false;
             int count;
             do {
-                count = Database.ExecuteSqlCommand(sql_foo);
+                count = Database.ExecuteSqlCommand(deleteUnusedLeafDirectories);
                 if (count > 0) {
                     modified = true;
                 }
