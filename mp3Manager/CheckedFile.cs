@@ -74,7 +74,7 @@ namespace mp3Manager
         /// This hides the base Title. With no stored title, "song.mp3" reads as "[song]", and the
         /// brackets keep it apart from a real tag.
         /// </summary>
-        public string Title
+        public new string Title
         {
             get 
             {
